@@ -221,7 +221,7 @@ internal class Installer : Form
             g.DrawString(line, SmallFont, muted, new RectangleF(32, 268, W - 132, 44));
         using (SolidBrush text = new SolidBrush(Brand.Text))
         {
-            string n = (int)(Math.Min(1f, progress) * 100) + "%";
+            string n = (int)Math.Round(Math.Min(1f, progress) * 100) + "%";
             // A null brush call measures the label width so it can be right-aligned at W - 32.
             float w = Brand.DrawLabel(g, n, LabelFont, null, 0, 0);
             Brand.DrawLabel(g, n, LabelFont, text, W - 32 - w, 272);
