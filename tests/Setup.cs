@@ -8,18 +8,18 @@ using Xunit;
 
 // Reaches the installer that stubs/pack.sh built (out/GarneZoSetup.exe, payload embedded) and keeps
 // every test out of the real user's folders: Mono's registry and LocalApplicationData point at
-// Home, a temporary folder, and so does the working folder.
+// Home, a folder beside the tests that each run starts anew, and so does the working folder.
 internal static class Setup
 {
     public static readonly string Repo = FindRepo();
     public static readonly string Exe = Path.Combine(Repo, "out", "GarneZoSetup.exe");
-    public static readonly string Home = Path.Combine(Path.GetTempPath(), "garnezo-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Home = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "home");
     public static readonly Type Installer;
 
     static Setup()
     {
+        if (Directory.Exists(Home)) Directory.Delete(Home, true);
         Directory.CreateDirectory(Home);
-        AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(Home, true); };
         typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler")
             .GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic)
             .SetValue(null, Path.Combine(Home, ".mono", "registry"));
