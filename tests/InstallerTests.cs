@@ -66,7 +66,7 @@ public class InstallerTests
         string parent = Path.GetDirectoryName(Setup.NewRoot());
         string file = Path.Combine(parent, "plain-file");
         File.WriteAllText(file, "");
-        Setup.Installer.GetField("Root", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(file, "GarneZo"));
+        Setup.SetRoot(Path.Combine(file, "GarneZo"));
 
         using (Form window = (Form)Activator.CreateInstance(Setup.Installer, true))
         {
@@ -110,8 +110,7 @@ public class InstallerTests
     {
         string home = Setup.Home;
         string root = Path.Combine(home, ".local", "share", "Programs", "GarneZo");
-        Directory.CreateDirectory(Path.GetDirectoryName(root));
-        Setup.Installer.GetField("Root", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, root);
+        Setup.SetRoot(root);
         string registry = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion");
         Install(true);
         Assert.Contains("GarneZo", File.ReadAllText(Path.Combine(registry, "run", "values.xml")));

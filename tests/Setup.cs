@@ -40,8 +40,13 @@ internal static class Setup
     {
         string root = Path.Combine(Home, Guid.NewGuid().ToString("N"), "Programs", "GarneZo");
         Directory.CreateDirectory(Path.GetDirectoryName(root));
-        Installer.GetField("Root", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, root);
+        SetRoot(root);
         return root;
+    }
+
+    public static void SetRoot(string root)
+    {
+        Installer.GetField("Root", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, root);
     }
 
     public static object Call(Type type, string name, params object[] args)
