@@ -171,8 +171,8 @@ internal class Installer : Form
 
         if (status.Length > 0)
             using (SolidBrush text = new SolidBrush(stage == Stage.Failed ? Brand.Danger : Brand.Muted))
-                g.DrawString(status, SmallFont, text, new RectangleF(32, H - 76, 284, 44),
-                             new StringFormat { LineAlignment = StringAlignment.Center });
+            using (StringFormat middle = new StringFormat { LineAlignment = StringAlignment.Center })
+                g.DrawString(status, SmallFont, text, new RectangleF(32, H - 76, 284, 44), middle);
 
         DrawButton(g);
 
@@ -452,7 +452,7 @@ internal class Installer : Form
                 long copied = 0;
                 phase("Instalando archivos…");
                 // A downloaded payload fills 60–90 % of the bar; an embedded one owns the whole 0–90 %.
-                bool downloaded = Assembly.GetExecutingAssembly().GetManifestResourceInfo("GarneZoRelease") != null;
+                bool downloaded = Assembly.GetExecutingAssembly().GetManifestResourceInfo("GarneZoPayload") == null;
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     string destination = Path.GetFullPath(Path.Combine(staged, entry.FullName));
@@ -759,6 +759,7 @@ internal class Installer : Form
                     // error while opening or reading.
                     if (archive.GetEntry("GarneZoService.exe") == null
                         || archive.GetEntry("GarneZo.exe") == null
+                        || archive.GetEntry("Uninstall.exe") == null
                         || archive.GetEntry("GarneZo.ico") == null)
                         Environment.Exit(2);
                     foreach (ZipArchiveEntry item in archive.Entries)
