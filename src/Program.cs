@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -578,7 +577,7 @@ internal class Installer : Form
     static void CreateShortcut(string path, string target, string arguments)
     {
         object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-        object link = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { path });
+        object link = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path });
         try
         {
             foreach (string[] item in new[]
@@ -588,8 +587,8 @@ internal class Installer : Form
                 new[] { "WorkingDirectory", Root },
                 new[] { "IconLocation", Path.Combine(Root, "GarneZo.ico") }
             })
-                link.GetType().InvokeMember(item[0], System.Reflection.BindingFlags.SetProperty, null, link, new object[] { item[1] });
-            link.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
+                link.GetType().InvokeMember(item[0], BindingFlags.SetProperty, null, link, new object[] { item[1] });
+            link.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
         }
         finally
         {
@@ -696,7 +695,7 @@ internal class Installer : Form
             {
                 if (attempt >= 40) break;
             }
-            System.Threading.Thread.Sleep(250);
+            Thread.Sleep(250);
         }
         throw new IOException("Otro programa está usando los archivos de GarneZo. Cerrá los otros instaladores y sus carpetas, y tocá Reintentar. Si sigue, reiniciá Windows y volvé a instalar.");
     }
@@ -741,7 +740,7 @@ internal class Installer : Form
                 view.frame.Stop();
                 view.CreateControl();
                 view.DrawToBitmap(bitmap, new Rectangle(0, 0, W, H));
-                bitmap.Save(Path.GetFullPath(args[1]), System.Drawing.Imaging.ImageFormat.Png);
+                bitmap.Save(Path.GetFullPath(args[1]), ImageFormat.Png);
             }
             return;
         }
@@ -810,8 +809,8 @@ internal class Installer : Form
                     for (int attempt = 0; Directory.Exists(Root); attempt++)
                     {
                         try { DeleteInstallTree(Root); }
-                        catch (IOException) { if (attempt >= 20) throw; System.Threading.Thread.Sleep(250); }
-                        catch (UnauthorizedAccessException) { if (attempt >= 20) throw; System.Threading.Thread.Sleep(250); }
+                        catch (IOException) { if (attempt >= 20) throw; Thread.Sleep(250); }
+                        catch (UnauthorizedAccessException) { if (attempt >= 20) throw; Thread.Sleep(250); }
                     }
                 }
                 catch (Exception error)
