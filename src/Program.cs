@@ -83,8 +83,9 @@ internal class Installer : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        // Errors are ignored so older Windows without this DWM attribute still open the window.
-        try { int dark = 3; DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch (Exception) { }
+        // Asks DWM for small rounded corners; errors are ignored so older Windows without this
+        // attribute still open the window.
+        try { int corners = 3; DwmSetWindowAttribute(Handle, 33, ref corners, 4); } catch (Exception) { }
     }
 
     double Now { get { return clock.Elapsed.TotalSeconds; } }
@@ -391,8 +392,8 @@ internal class Installer : Form
         if (embedded != null) return embedded;
         // Used only when no embedded payload exists; the resource holds three lines: URL, byte
         // size and hash.
-        using (Stream lines = Assembly.GetExecutingAssembly().GetManifestResourceStream("GarneZoRelease"))
-        using (StreamReader reader = new StreamReader(lines))
+        using (Stream release = Assembly.GetExecutingAssembly().GetManifestResourceStream("GarneZoRelease"))
+        using (StreamReader reader = new StreamReader(release))
         {
             string url = reader.ReadLine();
             long size = long.Parse(reader.ReadLine());
@@ -566,9 +567,8 @@ internal class Installer : Form
             && !full.StartsWith(Root + ".stage-", StringComparison.OrdinalIgnoreCase)
             && !full.StartsWith(Root + ".previous-", StringComparison.OrdinalIgnoreCase))
             throw new Exception("Ruta de instalación inválida.");
-        // The prefix test alone would also accept a nested path such as
-        // "<Root>.stage-x\..\.."-style names after normalisation; the parent check pins the folder
-        // to one level.
+        // The prefix test alone would also accept a nested path such as "<Root>.stage-x\inner";
+        // the parent check pins the folder to one level.
         if (Path.GetDirectoryName(full) != Path.GetDirectoryName(Root))
             throw new Exception("Ruta fuera de la instalación.");
         Directory.Delete(full, true);
