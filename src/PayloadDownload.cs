@@ -20,8 +20,7 @@ internal static class PayloadDownload
             progress(size);
             return path;
         }
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-        using (WebResponse response = request.GetResponse())
+        using (WebResponse response = WebRequest.Create(url).GetResponse())
         using (Stream source = response.GetResponseStream())
         using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write))
         {
